@@ -5,7 +5,11 @@ using System.IO;
 /// successfully.
 /// </summary>
 class SafeFile {
+	// File.Exists and File.Move do not follow MONO_IOMAP, so "dns\\x" becomes "dns/x" off Windows.
+	static string Local(string Filename) { return Filename.Replace('\\', Path.DirectorySeparatorChar); }
+
 	public static StreamWriter CreateText(string Filename) {
+		Filename = Local(Filename);
 		string TempName = Filename + ".old";
 
 		// An existing ".old" file is kept because it is the last known good copy, while the main
@@ -17,6 +21,7 @@ class SafeFile {
 	}
 
 	public static void Close(StreamWriter F, string Filename, bool Ok) {
+		Filename = Local(Filename);
 		F.Close();
 		if (Ok) {
 			string TempName = Filename + ".old";
@@ -25,6 +30,7 @@ class SafeFile {
 	}
 
 	public static StreamReader OpenText(string Filename) {
+		Filename = Local(Filename);
 		string TempName = Filename + ".old";
 
 		// The ".old" copy is preferred, because it only exists while a write has not yet finished.

@@ -71,7 +71,7 @@ class ZoneSigner {
 
 	Key[] LoadPrivateKeys(Domain Zone, bool KSK) {
 		List<Key> L = new List<Key>();
-		string Filename = "Dns\\" + Zone + "." + (KSK ? "ksk" : "zsk") + ".txt";
+		string Filename = "dns\\" + Zone + "." + (KSK ? "ksk" : "zsk") + ".txt";
 		StreamReader SR = SafeFile.OpenText(Filename);
 		if (SR == null) {
 			// First run for a zone: one fresh RSASHA256 key is created and written out.
@@ -130,7 +130,7 @@ class ZoneSigner {
 
 	CDS SaveDS(Domain Zone, DNSKEY k) {
 		CDS ds = new CDS(Zone, k);
-		string Filename = "Dns\\" + Zone + ".ds.txt";
+		string Filename = "dns\\" + Zone + ".ds.txt";
 		StreamWriter SW = SafeFile.CreateText(Filename);
 		bool Ok = false;
 		try {

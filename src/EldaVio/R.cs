@@ -1,4 +1,3 @@
-namespace EldaVio {
 using System;
 using System.ComponentModel;
 using System.Configuration.Install;
@@ -7,6 +6,8 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.IO.Compression;
+
+namespace EldaVio {
 
 abstract class RequestBase: Task {
   public readonly Domain Question;
@@ -602,7 +603,7 @@ sealed class vlong {
     return b.Norm();
     }
 
-  public static explicit operator vlong(byte[] b) {
+  public static implicit operator vlong(byte[] b) {
     int n=b.Length;
     vlong result=new vlong();
     // Rounds the byte count up to 32-bit words, for example 5 bytes need 2 words. Bytes are
@@ -628,7 +629,7 @@ sealed class vlong {
     return -(int) a;
     }
 
-  public static explicit operator byte[](vlong X) {
+  public static implicit operator byte[](vlong X) {
     int n=X.Used*4;
     uint h=X.Value[X.Used-1];
     // Leading zero bytes of the top word are dropped; for a zero value Used is 0 and the index
@@ -1061,13 +1062,13 @@ enum Algorithm: int {
 [Flags]
 enum DCAT: byte {
   Null=0, PW=0x1, W=0x02, Glue=0x04, Data=0x08, Apex=0x10, Anchor=0x20,
-  S=0x40, SD=0x80, ANY=W+Glue+Data+Apex+Anchor+PW, ANYQRP=0xFF, ANYWIRE=PW+W+S, ANYDATA=Data+Apex
+  S=0x40, SD=0x80, ANY=W+Glue+Data+Apex+Anchor+PW, ANYQRP=0xFF, ANYWIRE=PW+W+S, ANYDATA=Data+Apex,
+  Answer=Apex+Data, Authority=Data+Glue, Additional=PW+W+S, Admin=Anchor, Internal=W, Any=0xFF
   }
 enum DigestType: int { SHA1=1, SHA256=2, QRP=201 }
-interface NSECX { bool Test(QT T); }
 enum Nsec3Hash: int { SHA1=1 }
 enum OC: int {
-  Ping=5, QRPT=200
+  Ping=5, Cookie=10, QRPT=200
   }
 enum OPCODE: int { QUERY=0 }
 }
