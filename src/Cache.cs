@@ -122,7 +122,10 @@ static class Cache {
 		NameServer NS = Root;
 		for (Domain d = T == QT.DS && !Name.IsRoot ? Name.Parent : Name; d != null; d = d.Parent) {
 			NS S = (NS)d.Pick(QT.NS, DCAT.PW | DCAT.W | DCAT.Data);
-			if (S != null) { NS = new NameServer(d, S.D, S.TTL); break; }
+			// A server named inside its own zone can only be reached through its glue.
+			if (S == null || S.D.EndsWith(d) && S.D.Test(QT.ANY_ADDRESS, DCAT.Any) != RC.Ok) continue;
+			NS = new NameServer(d, S.D, S.TTL);
+			break;
 		}
 		try {
 			if (NS == null) throw new Recurse_Exception();

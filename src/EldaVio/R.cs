@@ -504,7 +504,7 @@ abstract class FullRequest: RequestBase {
     }
 
   public override bool Contains(QT T, Domain Question, DCAT Mask) { return this.T==T && this.Question==Question && this.Mask==Mask; }
-  public override bool OkToContinue() { return DateTime.Now.Ticks-StartTicks <= 3E9; }
+  public override bool OkToContinue() { return DateTime.Now.Ticks-StartTicks <= 3E7; }
   }
 
 sealed class ExternalRequest: FullRequest {
