@@ -27,17 +27,6 @@ public class QrpServers : IDisposable {
 		R.File("anchors.txt", "qrp.test. DS " + Port + " " + (Nacl ? 204 : 205) + " 201 026E7300" + Key + "\n").Start();
 	}
 
-	// What passes the namespace's link while Ask runs, as tcpdump prints it.
-	internal string Capture(string Filter, Action Ask) {
-		string F = System.IO.Path.Combine(R.Dir, "capture.txt");
-		Server.Sh("(tcpdump -lni v" + N2.Name + " -X udp " + Filter + " > " + F + " 2>/dev/null &)");
-		Thread.Sleep(1000);
-		Ask();
-		Thread.Sleep(300);
-		Server.Sh("pkill -f 'tcpdump -lni v" + N2.Name + "'; sleep 0.3");
-		return System.IO.File.ReadAllText(F);
-	}
-
 	public void Dispose() {
 		R.Dispose(); U1.Dispose(); U2.Dispose();
 		N1.Dispose(); N2.Dispose();
@@ -55,7 +44,7 @@ public class QrpTests : IClassFixture<QrpServers> {
 	public void AsksOverQrpWithNullAlgorithm() {
 		Q.Resolver(40, false);
 		string Answer = null;
-		string C = Q.Capture("port 40", () => Answer = Q.R.Dig("www.qrp.test +short"));
+		string C = Q.N2.Capture("port 40", () => Answer = Q.R.Dig("www.qrp.test +short"));
 		Assert.Equal(Q.U2.Dig("www.qrp.test +norec +short"), Answer);
 		Assert.Equal(2, Packets(C, "10.53.2.2.40"));   // Setup reply with the token, then the single reply.
 		Assert.Contains("www", C);
@@ -65,7 +54,7 @@ public class QrpTests : IClassFixture<QrpServers> {
 	public void EncryptsWithNaclKey() {
 		Q.Resolver(40, true);
 		string Answer = null;
-		string C = Q.Capture("port 40", () => Answer = Q.R.Dig("www.qrp.test +short"));
+		string C = Q.N2.Capture("port 40", () => Answer = Q.R.Dig("www.qrp.test +short"));
 		Assert.Equal("10.3.3.3\n", Answer);
 		Assert.Equal(2, Packets(C, "10.53.2.2.40"));
 		Assert.DoesNotContain("www", C);
@@ -76,7 +65,7 @@ public class QrpTests : IClassFixture<QrpServers> {
 	public void LargeAnswerComesInPages() {
 		Q.Resolver(40, true);
 		string Answer = null;
-		string C = Q.Capture("port 40", () => Answer = Q.R.Dig("big.qrp.test +tcp +short"));
+		string C = Q.N2.Capture("port 40", () => Answer = Q.R.Dig("big.qrp.test +tcp +short"));
 		Assert.Equal(120, Answer.Trim().Split('\n').Length);
 		Assert.True(Packets(C, "10.53.2.2.40") >= 3);
 	}
@@ -85,7 +74,7 @@ public class QrpTests : IClassFixture<QrpServers> {
 	public void TunnelsThroughPort53() {
 		Q.Resolver(53, true);
 		string Answer = null;
-		string C = Q.Capture("", () => Answer = Q.R.Dig("www.qrp.test +short"));
+		string C = Q.N2.Capture("", () => Answer = Q.R.Dig("www.qrp.test +short"));
 		Assert.Equal("10.3.3.3\n", Answer);
 		Assert.Equal(0, Packets(C, "10.53.2.2.40"));
 		Assert.Equal(2, Regex.Matches(C, @"10\.53\.2\.2\.53 > .*\[0q\] 0/0/1").Count);
@@ -98,7 +87,7 @@ public class QrpTests : IClassFixture<QrpServers> {
 		Q.U2.Stop();
 		Q.U2.Start();   // A new server secret: the resolver's token is wrong now.
 		string Answer = null;
-		string C = Q.Capture("port 40", () => Answer = Q.R.Dig("nx.qrp.test"));
+		string C = Q.N2.Capture("port 40", () => Answer = Q.R.Dig("nx.qrp.test"));
 		Assert.Contains("status: NXDOMAIN", Answer);
 		Assert.Equal(2, Packets(C, "10.53.2.1"));
 		Assert.Equal(2, Packets(C, "10.53.2.2.40"));

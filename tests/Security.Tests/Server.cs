@@ -81,5 +81,18 @@ sealed class NetNs : IDisposable {
 			" && ip netns exec " + Name + " ip link set p" + Name + " up && ip netns exec " + Name + " ip link set lo up");
 	}
 
+	// What passes the link while Ask runs, as tcpdump prints it.
+	public string Capture(string Filter, Action Ask) {
+		string F = Path.GetTempFileName();
+		Server.Sh("(tcpdump -lni v" + Name + " -X udp " + Filter + " > " + F + " 2>/dev/null &)");
+		Thread.Sleep(1000);
+		Ask();
+		Thread.Sleep(300);
+		Server.Sh("pkill -f 'tcpdump -lni v" + Name + "'; sleep 0.3");
+		string Out = System.IO.File.ReadAllText(F);
+		System.IO.File.Delete(F);
+		return Out;
+	}
+
 	public void Dispose() { Server.Sh("ip link del v" + Name + " 2>/dev/null; ip netns del " + Name + " 2>/dev/null"); }
 }
