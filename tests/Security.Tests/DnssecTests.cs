@@ -25,7 +25,7 @@ public class SignedZones : IDisposable {
 				" && dnssec-signzone -q -S -o " + Z + " -f " + Z + ".signed " + Z);
 		}
 		string Bad = File.ReadAllText(Path.Combine(Keys, "bad.test.signed"));
-		int i = Bad.IndexOf("RRSIG\tA 8 3");
+		int i = Bad.IndexOf("RRSIG\tA 8 3", Bad.IndexOf("www.bad.test"));
 		i = Bad.IndexOf("bad.test.\n", i) + 10;
 		while (Bad[i] == ' ' || Bad[i] == '\t') i++;
 		Bad = Bad.Substring(0, i) + (Bad[i] == 'B' ? 'C' : 'B') + Bad.Substring(i + 1);
