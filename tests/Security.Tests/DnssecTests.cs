@@ -10,9 +10,7 @@ public class SignedZones : IDisposable {
 	internal readonly Server U, R = new Server();
 	internal readonly string Keys = Path.Combine(Path.GetTempPath(), "evkeys-" + Guid.NewGuid().ToString("N"));
 
-	static string Zone(string Z, string Extra) {
-		return "$ORIGIN " + Z + ".\n$TTL 300\n@ SOA ns hostmaster 1 3600 600 86400 120\n NS ns\nns A 10.53.1.2\nwww A 10.2.2.2\n" + Extra;
-	}
+	static string Zone(string Z, string Extra) { return Server.Zone(Z, " NS ns\nns A 10.53.1.2\nwww A 10.2.2.2\n" + Extra); }
 
 	public SignedZones() {
 		U = new Server(N1.Inside, N1.Name).File("zones.txt", "nsec.test sign\nnsec3.test sign\ngood.test file\nbad.test file\nplain.test file\n")

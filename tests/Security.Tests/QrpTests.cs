@@ -10,13 +10,11 @@ public class QrpServers : IDisposable {
 
 	public QrpServers() {
 		U1 = new Server(N1.Inside, N1.Name).File("zones.txt", "test file\n")
-			.File("test.zone", "$ORIGIN test.\n$TTL 300\n@ SOA ns hostmaster 1 3600 600 86400 120\n NS ns\nns A 10.53.1.2\n" +
-				"qrp NS ns.qrp\nns.qrp A 10.53.2.2\n").Start();
+			.File("test.zone", Server.Zone("test", " NS ns\nns A 10.53.1.2\nqrp NS ns.qrp\nns.qrp A 10.53.2.2\n")).Start();
 		string Big = "";
 		for (int i = 1; i <= 120; i++) Big += "big A 10.4.0." + i + "\n";
 		U2 = new Server(N2.Inside, N2.Name).File("zones.txt", "qrp.test file\n")
-			.File("qrp.test.zone", "$ORIGIN qrp.test.\n$TTL 300\n@ SOA ns hostmaster 1 3600 600 86400 120\n NS ns\nns A 10.53.2.2\n" +
-				"www A 10.3.3.3\n" + Big).Start();
+			.File("qrp.test.zone", Server.Zone("qrp.test", " NS ns\nns A 10.53.2.2\nwww A 10.3.3.3\n" + Big)).Start();
 		R.File("zones.txt", "").File("roots.txt", N1.Inside + "\n");
 	}
 

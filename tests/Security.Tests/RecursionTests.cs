@@ -10,13 +10,11 @@ public class Upstreams : IDisposable {
 
 	public Upstreams() {
 		U1 = new Server(N1.Inside, N1.Name).File("zones.txt", "test file\ntest2 file\n")
-			.File("test.zone", "$ORIGIN test.\n$TTL 300\n@ SOA ns hostmaster 1 3600 600 86400 120\n  NS ns\nns A 10.53.1.2\n" +
-				"www A 10.53.1.100\nnodata A 10.53.1.101\nalias CNAME www.test2.\ndeleg NS ns.far.test2.\n")
-			.File("test2.zone", "$ORIGIN test2.\n$TTL 300\n@ SOA ns.test. hostmaster 1 3600 600 86400 120\n  NS ns.test.\n" +
-				"www A 10.53.1.200\nns.far A 10.53.2.2\n").Start();
+			.File("test.zone", Server.Zone("test", "  NS ns\nns A 10.53.1.2\n" +
+				"www A 10.53.1.100\nnodata A 10.53.1.101\nalias CNAME www.test2.\ndeleg NS ns.far.test2.\n"))
+			.File("test2.zone", Server.Zone("test2", "  NS ns.test.\nwww A 10.53.1.200\nns.far A 10.53.2.2\n")).Start();
 		U2 = new Server(N2.Inside, N2.Name).File("zones.txt", "deleg.test file\n")
-			.File("deleg.test.zone", "$ORIGIN deleg.test.\n$TTL 300\n@ SOA ns.far.test2. hostmaster 1 3600 600 86400 120\n" +
-				"  NS ns.far.test2.\nwww A 10.53.2.100\n").Start();
+			.File("deleg.test.zone", Server.Zone("deleg.test", "  NS ns.far.test2.\nwww A 10.53.2.100\n")).Start();
 		R.File("zones.txt", "").File("roots.txt", N1.Inside + "\n").Start();
 	}
 

@@ -23,6 +23,11 @@ sealed class Server : IDisposable {
 		return this;
 	}
 
+	// A master file with the SOA that most tests use.
+	public static string Zone(string Origin, string Body) {
+		return "$ORIGIN " + Origin + ".\n$TTL 300\n@ SOA ns hostmaster 1 3600 600 86400 120\n" + Body;
+	}
+
 	public string Read(string Name) { return System.IO.File.ReadAllText(Path.Combine(Dir, "dns", Name)); }
 	public bool Has(string Name) { return System.IO.File.Exists(Path.Combine(Dir, "dns", Name)); }
 
