@@ -153,6 +153,11 @@ sealed class WILDMATCH : Data {
 	public override void Fetch(RecordList L, QT X, Domain Name, DCAT Cat) {
 		if (Cat != Category || !Covers(X, Cache.Clock, Cat)) return;
 		foreach (Single S in Values) L.Add(new DnsRecord(Name, S));
+		// The proof goes to the authority section of the request, where validation looks for it.
+		if (L.Owner == null || NSec == null) return;
+		RecordList A = L.Owner.AuthSect;
+		A.Add(new DnsRecord(NSec.Owner, NSec.D));
+		if (A.SaveSigs) NSec.Owner.FetchSignature(A, NSec.D.GetT, DCAT.W, NSec.Owner);
 	}
 
 	public override Data CheckExpiry() { return AbsTTL + 172800 < Cache.Clock ? null : this; }

@@ -32,7 +32,7 @@ sealed class RecordList {
 	public readonly List<DnsRecord> L = new List<DnsRecord>();
 	public readonly bool SaveSigs;
 	public int Validated;
-	readonly FullRequest Owner;
+	public readonly FullRequest Owner;
 
 	public RecordList(FullRequest _Owner, bool _SaveSigs) { Owner = _Owner; SaveSigs = _SaveSigs; }
 

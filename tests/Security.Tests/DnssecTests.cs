@@ -14,7 +14,7 @@ public class SignedZones : IDisposable {
 
 	public SignedZones() {
 		U = new Server(N1.Inside, N1.Name).File("zones.txt", "nsec.test sign\nnsec3.test sign\ngood.test file\nbad.test file\nplain.test file\n")
-			.File("nsec.test.zone", Zone("nsec.test", "")).File("nsec3.test.zone", Zone("nsec3.test", "@ NSEC3PARAM 1 0 5 AABBCCDD\n"))
+			.File("nsec.test.zone", Zone("nsec.test", "")).File("nsec3.test.zone", Zone("nsec3.test", "@ NSEC3PARAM 1 0 5 AABBCCDD\n*.wild A 10.9.9.9\n"))
 			.File("plain.test.zone", Zone("plain.test", ""));
 		Directory.CreateDirectory(Keys);
 		foreach (string Z in new[] { "good.test", "bad.test" }) {
@@ -93,6 +93,9 @@ public class DnssecTests : IClassFixture<SignedZones> {
 	public void ValidatesAgainstTrustAnchors() {
 		Assert.Contains("flags: qr rd ra ad;", Z.R.Dig("www.good.test +dnssec"));
 		Assert.Contains("flags: qr rd ra ad;", Z.R.Dig("nx.nsec3.test +dnssec"));
+		string W = Z.R.Dig("x.wild.nsec3.test +dnssec");   // A wildcard answer, cached with its proof.
+		Assert.Contains("flags: qr rd ra ad;", W);
+		Assert.Matches(@"IN\s+NSEC3\s+1 0 5", W);
 		Assert.Contains("status: SERVFAIL", Z.R.Dig("www.bad.test +dnssec"));
 		string R = Z.R.Dig("www.bad.test +dnssec +cd");
 		Assert.Contains("flags: qr rd ra cd;", R);
