@@ -7,14 +7,13 @@ using System.Collections.Generic;
 /// gathered Cache.RequiredBits of entropy. A reply with nothing unchecked is the result.
 /// </summary>
 sealed class Response : IEnumerable<LocalRRset> {
-	public readonly MergeRequest MR;
 	public Domain ReferTo;
 	public RC Rcode;
 	public int Unchecked;
 	public int UncheckedOptional;
 	public readonly List<LocalRRset> Sets = new List<LocalRRset>();
 
-	public Response(MergeRequest _MR) { MR = _MR; }
+	public Response(MergeRequest MR) { }
 
 	public IEnumerator<LocalRRset> GetEnumerator() { return Sets.GetEnumerator(); }
 	IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
@@ -67,7 +66,6 @@ sealed class CI_Set {
 sealed class RRset : IEquatable<RRset> {
 	public Domain Name;
 	public QT T;
-	public byte Section;
 	public bool Optional;
 	public int Marked;
 	public readonly CI_Set Check = new CI_Set();
@@ -75,7 +73,7 @@ sealed class RRset : IEquatable<RRset> {
 
 	public static RRset New(QT T, Domain Owner, byte Section, bool Optional, Set<RRset> RRsets) {
 		RRset X = new RRset();
-		X.Name = Owner; X.T = T; X.Section = Section; X.Optional = Optional;
+		X.Name = Owner; X.T = T; X.Optional = Optional;
 		return RRsets[X];
 	}
 
