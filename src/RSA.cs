@@ -119,7 +119,10 @@ class RSA_PrivateKey {
         if (m2 < m1)
             m2 = m2 + q;
         m = m1 + p * ((m2 - m1)*u % q);
-        return m;
+        // The signature is as long as the modulus, leading zero bytes included (PKCS #1 I2OSP).
+        byte[] S = m;
+        int k = (n.Bits() + 7) / 8;
+        return S.Length < k ? BA.Concat(new byte[k - S.Length], S) : S;
     }
 
     // Produce a private key with the requested modulus size.

@@ -100,4 +100,15 @@ public class RulesTests {
 		Assert.Equal(0, C.Unchecked);
 		Assert.Equal(1, B.Unchecked);
 	}
+
+	[Fact]
+	public void RsaSignatureKeepsLeadingZeroBytes() {
+		var K = new RSA_PrivateKey(128);
+		for (int i = 0; i < 3000; i++) {   // About one result in 100 to 250 begins with a zero byte.
+			byte[] H = Random.Bytes(32), S = K.Sign(H, Algorithm.RSASHA256);
+			Assert.Equal(128, S.Length);
+			if (S[0] == 0) { Assert.True(RSA.VerifyHash(S, K.PublicKey(), H, Algorithm.RSASHA256)); return; }
+		}
+		Assert.Fail("no signature began with a zero byte");
+	}
 }
