@@ -107,10 +107,7 @@ sealed class NX : Data {
 
 	public override void Fetch(RecordList L, QT X, Domain Name, DCAT Category) {
 		if (NSecs == null || !Covers(X, Cache.Clock, Category)) return;
-		foreach (CacheKey K in NSecs) {
-			L.Add(new DnsRecord(K.Owner, K.D));
-			if (L.SaveSigs) K.Owner.FetchSignature(L, K.D.GetT, DCAT.W, K.Owner);
-		}
+		foreach (CacheKey K in NSecs) K.AddTo(L);
 	}
 
 	public override Data CheckExpiry() { return AbsTTL + 172800 < Cache.Clock ? null : this; }
@@ -154,10 +151,7 @@ sealed class WILDMATCH : Data {
 		if (Cat != Category || !Covers(X, Cache.Clock, Cat)) return;
 		foreach (Single S in Values) L.Add(new DnsRecord(Name, S));
 		// The proof goes to the authority section of the request, where validation looks for it.
-		if (L.Owner == null || NSec == null) return;
-		RecordList A = L.Owner.AuthSect;
-		A.Add(new DnsRecord(NSec.Owner, NSec.D));
-		if (A.SaveSigs) NSec.Owner.FetchSignature(A, NSec.D.GetT, DCAT.W, NSec.Owner);
+		if (L.Owner != null && NSec != null) NSec.AddTo(L.Owner.AuthSect);
 	}
 
 	public override Data CheckExpiry() { return AbsTTL + 172800 < Cache.Clock ? null : this; }

@@ -70,6 +70,12 @@ sealed class CacheKey {
 	public readonly Single D;
 
 	public CacheKey(Domain _Owner, Single _D) { Owner = _Owner; D = _D; }
+
+	// Hands the proof record, and its signatures where the list keeps them, to L.
+	public void AddTo(RecordList L) {
+		L.Add(new DnsRecord(Owner, D));
+		if (L.SaveSigs) Owner.FetchSignature(L, D.GetT, DCAT.W, Owner);
+	}
 }
 
 static class Meta {

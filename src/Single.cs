@@ -43,7 +43,7 @@ abstract class Single : Data {
 
 	public override int GetHashCode() {
 		int h = (int)GetT;
-		foreach (byte b in ToWire(true)) h = h * 31 + b;
+		foreach (byte b in Bytes ?? ToWire(true)) h = h * 31 + b;   // An address needs no wire copy.
 		return h;
 	}
 
