@@ -71,10 +71,11 @@ sealed class CacheKey {
 
 	public CacheKey(Domain _Owner, Single _D) { Owner = _Owner; D = _D; }
 
-	// Hands the proof record, and its signatures where the list keeps them, to L.
+	// Hands the proof record, and its signatures where the list keeps them, to L. The signatures
+	// share the record's category: W from an answer, PW from a referral.
 	public void AddTo(RecordList L) {
 		L.Add(new DnsRecord(Owner, D));
-		if (L.SaveSigs) Owner.FetchSignature(L, D.GetT, DCAT.W, Owner);
+		if (L.SaveSigs) Owner.FetchSignature(L, D.GetT, D.Category, Owner);
 	}
 }
 

@@ -4,17 +4,23 @@ using System.Threading;
 
 // An instance in a namespace (10.53.1.2) signs nsec.test and nsec3.test itself and serves good.test
 // and bad.test as signed by dnssec-signzone (bad.test with one signature altered), and plain.test
-// unsigned; a resolver here holds their DS as trust anchors.
+// unsigned; a resolver here holds their DS as trust anchors. nsec.test delegates plain.nsec.test
+// (unsigned, no DS) and sec.nsec.test (signed, with its DS) to a second instance (10.53.2.2).
 public class SignedZones : IDisposable {
-	internal readonly NetNs N1 = new NetNs(1);
-	internal readonly Server U, R = new Server();
+	internal readonly NetNs N1 = new NetNs(1), N2 = new NetNs(2);
+	internal readonly Server U, C, R = new Server();
 	internal readonly string Keys = Path.Combine(Path.GetTempPath(), "evkeys-" + Guid.NewGuid().ToString("N"));
 
 	static string Zone(string Z, string Extra) { return Server.Zone(Z, " NS ns\nns A 10.53.1.2\nwww A 10.2.2.2\n" + Extra); }
 
 	public SignedZones() {
+		C = new Server(N2.Inside, N2.Name).File("zones.txt", "plain.nsec.test file\nsec.nsec.test sign\n")
+			.File("plain.nsec.test.zone", Server.Zone("plain.nsec.test", " NS ns\nns A 10.53.2.2\nwww A 10.2.2.2\n"))
+			.File("sec.nsec.test.zone", Server.Zone("sec.nsec.test", " NS ns\nns A 10.53.2.2\nwww A 10.2.2.2\n")).Start();
+		for (int n = 0; n < 300 && !C.Has("sec.nsec.test.ds.txt"); n++) Thread.Sleep(200);
 		U = new Server(N1.Inside, N1.Name).File("zones.txt", "nsec.test sign\nnsec3.test sign\ngood.test file\nbad.test file\nplain.test file\n")
-			.File("nsec.test.zone", Zone("nsec.test", "")).File("nsec3.test.zone", Zone("nsec3.test", "@ NSEC3PARAM 1 0 5 AABBCCDD\n*.wild A 10.9.9.9\n"))
+			.File("nsec.test.zone", Zone("nsec.test", "plain NS ns.plain\nns.plain A 10.53.2.2\nsec NS ns.sec\nns.sec A 10.53.2.2\n" + C.Read("sec.nsec.test.ds.txt")))
+			.File("nsec3.test.zone", Zone("nsec3.test", "@ NSEC3PARAM 1 0 5 AABBCCDD\n*.wild A 10.9.9.9\n"))
 			.File("plain.test.zone", Zone("plain.test", ""));
 		Directory.CreateDirectory(Keys);
 		foreach (string Z in new[] { "good.test", "bad.test" }) {
@@ -43,7 +49,7 @@ public class SignedZones : IDisposable {
 	}
 
 	public void Dispose() {
-		R.Dispose(); U.Dispose(); N1.Dispose();
+		R.Dispose(); U.Dispose(); C.Dispose(); N1.Dispose(); N2.Dispose();
 		Directory.Delete(Keys, true);
 	}
 }
@@ -103,5 +109,13 @@ public class DnssecTests : IClassFixture<SignedZones> {
 		R = Z.R.Dig("www.plain.test +dnssec");
 		Assert.Contains("flags: qr rd ra;", R);
 		Assert.Contains("10.2.2.2", R);
+	}
+
+	[Fact]
+	public void UnsignedChildUnderSignedParentIsInsecureOnItsReferralsProof() {
+		string R = Z.R.Dig("www.plain.nsec.test +dnssec");   // Asked first: only the referral proves plain.nsec.test has no DS.
+		Assert.Contains("flags: qr rd ra;", R);
+		Assert.Contains("10.2.2.2", R);
+		Assert.Contains("flags: qr rd ra ad;", Z.R.Dig("www.sec.nsec.test +dnssec"));
 	}
 }
