@@ -46,15 +46,12 @@ sealed class BigSet<BT> : IEnumerable<BT> {
 		}
 
 	/// <summary>
-	/// Count is decremented before the lookup, so removing a key that is not present still lowers
-	/// Count.
+	/// Count is only lowered when the key was present.
 	/// </summary>
 	public void Remove(BT Key) {
-		Count--;
-
 		uint Hash = (uint)Eq.GetHashCode(Key);
 		Set<BT> S = A[Hash & (Slots - 1)];
-		S.Remove(Key);
+		if (S != null && S.Remove(Key)) Count--;
 		}
 
 	// Enumeration is non-atomic unless all threads hold the big lock.
@@ -153,10 +150,11 @@ sealed class BigMap<KT,BT> {
 			Z = S.Look(Z);
 			return Z.V;
 			}
-		// The indexer returns the existing pair when the key is present, so a setter on an
-		// existing key leaves the old value in place.
+		// The indexer returns the existing pair when the key is present, so that pair is removed
+		// first and the new value takes its place.
 		set {
 			Pair Z = new Pair(K, value);
+			S.Remove(Z);
 			Z = S[Z];
 			}
 		}

@@ -222,6 +222,7 @@ class DnsRx : DnsDataInput
 		HeaderSize = Ix;
 		if (H != null && !H.HasPayload) return;
 		Opt = null;
+		Questions.Clear();
 		int[] RecordCount = new int[3];
 		try {
 			F.V = Read16();

@@ -9,7 +9,7 @@ class Hashing {
     static SHA512Managed SHA512 = new SHA512Managed();
 
     static SHA1Managed SHA1 = new SHA1Managed();
-    static byte[] ServerTokenSecret = Random.Bytes (4);
+    static byte[] ServerTokenSecret = Random.Bytes (16);
 
     public static byte[] GetServerToken (EndPoint Client) {
         var CipIP = (IPEndPoint)Client;
@@ -105,8 +105,13 @@ class Hashing {
                 extra -= 5;
             }
         }
+        // The last bits left over are serialized padded with zeros on the right.
+        if (extra > 0) {
+            int v = ((save << (5 - extra)) & 31);
+            output [ix2++] = (byte)((v < 10) ? '0' + v : 'a' + v - 10);
+        }
         // Pad end of string with =.
-        while (ix2 < L) output[ix2++] = (byte)'=';
+        while (ix2 < L2) output[ix2++] = (byte)'=';
         return output;
     }
 
@@ -124,6 +129,7 @@ class Hashing {
         int save = 0;
         while (true) {
             while (extra < 8) {
+                if (ix == a.Length) return null; // Too short.
                 var c = a[ix++];
                 if (c >= '0' && c <= '9') c -= (byte)'0';
                 else if (c >= 'a' && c <= 'v') c = (byte)(c - 'a' + 10);

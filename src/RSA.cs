@@ -67,7 +67,8 @@ class RSA {
         int hashpos = len - hlen;
         int prefixpos = hashpos - prefix.Length;
 
-        if (Deciphered[0] != 1) return false;
+        // PKCS #1 fills the modulus: 0, 1, the 255 padding, then prefix and hash (see Pad).
+        if (len != (N.Bits() + 7) / 8 - 1 || Deciphered[0] != 1) return false;
         for (int ix = 1; ix < prefixpos; ix++)
             if (Deciphered[ix] != 255) return false;
         for (int ix = prefixpos; ix < hashpos; ix++)

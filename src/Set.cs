@@ -35,7 +35,7 @@ sealed class Set<T> : IEnumerable<T> {
 		return Had;
 		}
 
-	public void Remove(T Key) { D.Remove(Key); }
+	public bool Remove(T Key) { return D.Remove(Key); }
 
 	public IEnumerator<T> GetEnumerator() { return new List<T>(D.Values).GetEnumerator(); }
 	IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }

@@ -33,7 +33,7 @@ sealed class TcpListener : Listener
 	void Receive()
 	{
 		// Reads the two-byte length prefix first, then the rest of the message body.
-		int n = (PacketLength == 0 ? 2 : Rx.Buffer.Length - Rx.N);
+		int n = (PacketLength == 0 ? 2 - Rx.N : Rx.Buffer.Length - Rx.N);
 
 		Socket.BeginReceive(Rx.Buffer, Rx.N, n, SocketFlags.None,
 			ReceiveCallback, this);
@@ -53,12 +53,16 @@ sealed class TcpListener : Listener
 
 		try
 		{
-			Rx.N += Socket.EndReceive(ar);
-			// A zero-byte read means the peer has closed, so no further receive is posted.
-			if (Rx.N != 0)
+			int Got = Socket.EndReceive(ar);
+			Rx.N += Got;
+			// A zero-byte read means the peer has closed, so no further receive is posted; the idle
+			// timeout closes the connection once any pending answer has gone out.
+			if (Got != 0)
 			{
 				if (PacketLength == 0)
 				{
+					// The length prefix may come in two reads.
+					if (Rx.N < 2) { Receive(); return; }
 					Rx.Ix = 0;
 					PacketLength = Rx.Read16();
 					Rx.Buffer = new byte[PacketLength];
@@ -149,6 +153,7 @@ sealed class TcpListener : Listener
 			}
 			catch (Exception)
 			{
+				L.Close();
 			}
 		}
 	}

@@ -128,17 +128,22 @@ class ZoneSigner {
 		return K;
 		}
 
-	CDS SaveDS(Domain Zone, DNSKEY k) {
-		CDS ds = new CDS(Zone, k);
+	// One DS line for each KSK, so a rollover's old and new keys are both in the file.
+	List<CDS> SaveDS(Domain Zone, Key[] ksks) {
+		List<CDS> L = new List<CDS>();
 		string Filename = "dns\\" + Zone + ".ds.txt";
 		StreamWriter SW = SafeFile.CreateText(Filename);
 		bool Ok = false;
 		try {
-			SW.WriteLine(Zone + ". DS " + ds.KeyTag + " " + (int)ds.Alg + " " + (int)ds.DT + " " + BA.Hex(ds.Digest));
+			foreach (Key k in ksks) {
+				CDS ds = new CDS(Zone, k.Pub);
+				SW.WriteLine(Zone + ". DS " + ds.KeyTag + " " + (int)ds.Alg + " " + (int)ds.DT + " " + BA.Hex(ds.Digest));
+				L.Add(ds);
+				}
 			Ok = true;
 			}
 		finally { SafeFile.Close(SW, Filename, Ok); }
-		return ds;
+		return L;
 		}
 
 	SimpleRRset Sign(Domain Zone, SimpleRRset S, Key k) {
@@ -189,8 +194,7 @@ class ZoneSigner {
 		KK.Values.Add(ksk.Pub);
 		foreach (Key k in zsks)
 			KK.Values.Add(k.Pub);
-		foreach (Key k in ksks)
-			DS.Values.Add(SaveDS(Zone, k.Pub));
+		DS.Values.AddRange(SaveDS(Zone, ksks));
 
 		// All DS entries take the TTL of the first, whether it came from the zone or a new one.
 		int TTL = DS.Values[0].TTL;

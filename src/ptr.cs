@@ -562,8 +562,8 @@ class QRP_Sock : Sock, IEquatable<QRP_Sock>
 			try {
 				if (S.Socket == null) return;
 				DnsRx Rx = S.SRx;
-				Rx.N = S.Socket.EndReceive(ar);
-				S.Listen();
+				// A receive error (e.g. an unreachable port) still leaves the socket listening.
+				try { Rx.N = S.Socket.EndReceive(ar); } finally { S.Listen(); }
 				if (S.Tunnel)
 					Rx.Ix += 27;
 

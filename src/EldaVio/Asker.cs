@@ -143,10 +143,9 @@ namespace EldaVio
         if (Us.Socket==null) return;
         Us.LastActive = Cache.Clock;
         DnsRx Rx=Us.Rx;
-        Rx.N = Us.Socket.EndReceive(ar);
-        // The next receive is posted before the reply is processed, so a failure while processing
-        // does not stop the socket from listening.
-        Us.Listen();
+        // The next receive is posted before the reply is processed, so a failure while receiving or
+        // processing does not stop the socket from listening.
+        try { Rx.N = Us.Socket.EndReceive(ar); } finally { Us.Listen(); }
         ushort ID = Rx.Read16();
         SimpleQuery Sq=Us.Active[ID];
         if (Sq!=null) Sq.ProcessResponse(EldaVio.RC.Ok,Rx);

@@ -881,6 +881,7 @@ sealed class vlong {
         borrow=(yv>xv) ? 1U : 0U;
         }
       }
+    Norm();
     }
 
   public void Shr(int x) {

@@ -1,4 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 
 public class ZoneServer : IDisposable {
 	internal readonly Server S = new Server();
@@ -82,6 +87,36 @@ public class AuthoritativeTests : IClassFixture<ZoneServer> {
 		string R = S.Dig("+tcp +keepopen www.example.com alias.example.com");
 		Assert.Equal(2, R.Split(new[] { "status: NOERROR" }, StringSplitOptions.None).Length - 1);
 		Assert.Contains("alias.example.com.\t3600\tIN\tCNAME\twww.example.com.", R);
+	}
+
+	[Fact]
+	public void TcpTakesTheLengthInTwoReadsAndStopsReadingAClosedPeer() {
+		var Q = new List<byte> { 0x12, 0x34, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 3, 119, 119, 119, 7 };
+		Q.AddRange(Encoding.ASCII.GetBytes("example\u0003com\0\0\u0001\0\u0001"));
+		Q.InsertRange(0, new byte[] { 0, (byte)Q.Count });
+		byte[] B = Q.ToArray(), R = new byte[512];
+		using (var C = new TcpClient("127.0.0.1", 53)) {
+			C.ReceiveTimeout = 3000;
+			C.Client.Send(B, 1, SocketFlags.None);
+			Thread.Sleep(300);
+			C.Client.Send(B, 1, B.Length - 1, SocketFlags.None);
+			Assert.True(C.Client.Receive(R) > 14);
+			Assert.Equal(new byte[] { 0x12, 0x34, 0x84 }, new[] { R[2], R[3], R[4] });
+		}
+		using (var C = new TcpClient("127.0.0.1", 53)) {
+			C.Client.Send(B, 7, SocketFlags.None);
+			C.Client.Shutdown(SocketShutdown.Send);
+			Thread.Sleep(500);
+			long Ticks = Cpu();
+			Thread.Sleep(1000);
+			Assert.True(Cpu() - Ticks < 50);   // 100 ticks a second: a server that reads the closed peer again and again uses them all.
+		}
+	}
+
+	// The server's user and system time, from /proc.
+	long Cpu() {
+		string[] F = File.ReadAllText("/proc/" + File.ReadAllText(Path.Combine(S.Dir, "security.lock")).Trim() + "/stat").Split(')')[1].Split(' ');
+		return long.Parse(F[12]) + long.Parse(F[13]);
 	}
 
 	[Fact]

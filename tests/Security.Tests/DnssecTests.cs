@@ -83,6 +83,12 @@ public class DnssecTests : IClassFixture<SignedZones> {
 		for (int n = 0; n < 100 && !Z.U.Dig("nsec.test DNSKEY +norec +short").Contains("257"); n++) Thread.Sleep(200);
 		Assert.Equal(Keys.Split('\n')[0].Substring(0, 40), Z.U.Dig("nsec.test DNSKEY +norec +short").Split('\n')[0].Substring(0, 40));
 		Assert.Equal(Ds, Z.U.Read("nsec.test.ds.txt"));
+		using (var N3 = new NetNs(3))   // Two KSKs, as in a rollover: the DS file holds both.
+		using (var X = new Server(N3.Inside, N3.Name).File("zones.txt", "roll.test sign\n").File("roll.test.zone", Server.Zone("roll.test", " NS ns\n"))
+			.File("roll.test.ksk.txt", Z.U.Read("nsec.test.ksk.txt") + Z.U.Read("nsec.test.zsk.txt")).File("roll.test.zsk.txt", Z.U.Read("nsec.test.zsk.txt")).Start()) {
+			for (int n = 0; n < 100 && !X.Has("roll.test.ds.txt"); n++) Thread.Sleep(200);
+			Assert.Equal(2, X.Read("roll.test.ds.txt").Split('\n').Length - 1);
+		}
 	}
 
 	[Fact]

@@ -111,4 +111,13 @@ public class RulesTests {
 		}
 		Assert.Fail("no signature began with a zero byte");
 	}
+
+	[Fact]
+	public void RsaVerifyWantsTheWholePaddingAndSubtractNormalises() {
+		var K = new RSA_PrivateKey(128);
+		Assert.False(RSA.VerifyHash(new byte[] { 1 }, K.PublicKey(), Random.Bytes(32), Algorithm.RSASHA256));
+		vlong A = new byte[] { 1, 0, 0, 0, 1 };
+		A.Subtract(new byte[] { 1, 0, 0, 0, 5 });   // The high words cancel.
+		Assert.True(A == -4);
+	}
 }
