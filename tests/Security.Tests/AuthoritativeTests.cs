@@ -115,7 +115,7 @@ public class AuthoritativeTests : IClassFixture<ZoneServer> {
 
 	// The server's user and system time, from /proc.
 	long Cpu() {
-		string[] F = File.ReadAllText("/proc/" + File.ReadAllText(Path.Combine(S.Dir, "security.lock")).Trim() + "/stat").Split(')')[1].Split(' ');
+		string[] F = File.ReadAllText("/proc/" + File.ReadAllText(S.Lock).Trim() + "/stat").Split(')')[1].Split(' ');
 		return long.Parse(F[12]) + long.Parse(F[13]);
 	}
 

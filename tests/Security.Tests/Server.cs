@@ -31,7 +31,7 @@ sealed class Server : IDisposable {
 	public string Read(string Name) { return System.IO.File.ReadAllText(Path.Combine(Dir, "dns", Name)); }
 	public bool Has(string Name) { return System.IO.File.Exists(Path.Combine(Dir, "dns", Name)); }
 
-	string Lock { get { return Path.Combine(Dir, "security.lock"); } }
+	internal string Lock { get { return Path.Combine(Dir, "security.lock"); } }
 
 	public Server Start() {
 		string Cmd = (NetNs == null ? "" : "ip netns exec " + NetNs + " ") +
