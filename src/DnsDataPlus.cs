@@ -331,7 +331,7 @@ struct KeyTagAcc {
     { ac += odd ? b : b << 8; }
     public void Add (int u)
     { Add(false, (byte)(u >> 8)); Add(true, (byte)(u & 255)); }
-    public int Value () { return (ac + (ac>>16)) & 65535 & 0xffff; }
+    public int Value () { return (ac + (ac>>16)) & 0xffff; }
 }
 
 // Support type used all over for denial of existence.

@@ -59,7 +59,7 @@ internal sealed class DnsTx {
 
 			if (Sq.ExtID != null) {
 				Put16(4 + Sq.ExtID.Length);
-				Put16(5);   // NSID
+				Put16((int)OC.Ping);
 				Put16(Sq.ExtID.Length);
 				PutBytes(Sq.ExtID);
 			} else {
@@ -360,7 +360,7 @@ internal sealed class DnsTx {
 
 		// Tunneled Option
 		Put16(Buffer.Length - (Ix + 2));  // Var. length
-		Put16(200);      // Option 200 reserved for private use
+		Put16((int)OC.QRPT);
 		Put16(Buffer.Length - (Ix + 2));  // Var. length
 	}
 }

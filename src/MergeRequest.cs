@@ -371,13 +371,13 @@ internal sealed class MergeRequest: Task, IEquatable<MergeRequest> {
 
 		// Records outside the nameserver's own zone are ignored, which keeps the server from
 		// supplying data for names it does not serve.
-		if (!Owner.EndsWith(NS.BW)) return 1;
+		if (!Owner.EndsWith(NS.BW)) return PA.Discard;
 
 		if (T == QT.RRSIG) ST = ((RRSIG)D).TypeCovered;
 
 		// NS records for the zone itself that appear outside the answer section are skipped,
 		// because they are the delegation that led here.
-		if (Section != 0 && ST == QT.NS && Owner == NS.BW) return 1;
+		if (Section != 0 && ST == QT.NS && Owner == NS.BW) return PA.Discard;
 
 		if (Section == 0) {
 			// Answer
@@ -388,11 +388,11 @@ internal sealed class MergeRequest: Task, IEquatable<MergeRequest> {
 			D.Category = DCAT.W;
 		} else if (ST == QT.A || ST == QT.AAAA) {
 			// Glue only from authority section NS lists
-			if (GlueNames.Look(Owner) == null) return 1;
+			if (GlueNames.Look(Owner) == null) return PA.Discard;
 		} else if (ST == QT.NS || ST == QT.NSEC || ST == QT.NSEC3) {
 			// Handle other records later
 		} else {
-			return 1;
+			return PA.Discard;
 		}
 
 		// An RRset is optional unless it answers the question directly, through a CNAME, or is an

@@ -31,7 +31,7 @@ class OPT {
     /// <param name="Tx">Tx to write the data to.</param>
     public void Write (DnsTx Tx) {
         Tx.Put8 (0); // Root
-        Tx.Put16 (41); // OPT - Metadata.
+        Tx.Put16 ((int)QT.OPT);
         Tx.Put16 (UdpLimit);
         Tx.Put8 (ExtRcode);
         Tx.Put8 (Version);

@@ -180,15 +180,14 @@ sealed class AssemblyBuffer
 		// A single free slot does not start a new request.
 		if (Requests <= 1) return;
 
-		// Status[i] != 0 means the page is anything other than Initial.
-		for (i = 0; i < Status.Length && Status[i] != 0; i++);
+		for (i = 0; i < Status.Length && Status[i] != PageStatus.Initial; i++);
 		if (i < Status.Length)
 		for (;;) {
 			int Cluster = i;
 			// The page count is sent as a byte, so one request covers at most 255 pages.
 			int End = Cluster + (Requests <= 255 ? Requests : 255);
 			if (End > Status.Length) End = Status.Length;
-			while (i < End && Status[i] == 0) {
+			while (i < End && Status[i] == PageStatus.Initial) {
 				Status[i] = PageStatus.Requested;
 				Time[i] = Time64;
 				i++;
@@ -199,7 +198,7 @@ sealed class AssemblyBuffer
 			Requests -= Num;
 			Sock.FollowUp(Sq, Cluster, (byte)Num);
 			if (Requests == 0) return;
-			for (i = Cluster; i < Status.Length && Status[i] != 0; i++);
+			for (i = Cluster; i < Status.Length && Status[i] != PageStatus.Initial; i++);
 			if (i == Status.Length) break;
 		}
 

@@ -9,7 +9,7 @@ class QrpListener : UdpListener {
 
     void SendSetupResponse(QrpHeader H) {
         var Tx = new DnsTx (19);
-        Tx.Put16 (1);
+        Tx.Put16 ((int)QRM.Setup);
         Tx.PutBytes (H.ID);
         var Token = Hashing.GetServerToken (H.REP);
         Tx.PutBytes (Token);
@@ -62,7 +62,7 @@ class QrpListener : UdpListener {
             int len = size - offset;
             if (len > H.PageSize) len = H.PageSize;
             Tx2.Ix = 0;
-            Tx2.Put16 (3); // type PAGE
+            Tx2.Put16 ((int)QRM.Multi);
             if (!H.Encrypt)
                 Tx2.PutBytes (H.ID);
             Tx2.PutSlice (Ba, offset, len);
