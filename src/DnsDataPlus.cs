@@ -35,7 +35,7 @@ class DNSKEY : Single {
     public void ComputeTag() {
         KeyTagAcc KT = new KeyTagAcc();
         KT.Add(Flags);
-        KT.Add(false, (byte)Protocol);
+        KT.Add(false, Protocol);
         KT.Add(true, (byte)Alg);
         for (int ix = 0; ix < PublicKey.Length; ix++)
             KT.Add((ix & 1) != 0, PublicKey[ix]);

@@ -29,7 +29,6 @@ class Hashing {
     /// <param name="Alg">Signing algorithm - determines choice of hash.</param>
     public static byte[] Hash (byte[] data, Algorithm Alg) {
         System.Security.Cryptography.HashAlgorithm Hf = null;
-        var D = data;
         switch (Alg) {
         case Algorithm.RSASHA512: Hf = SHA512; break;
         case Algorithm.RSASHA256: Hf = SHA256; break;
@@ -37,7 +36,7 @@ class Hashing {
             Hf = SHA1; break;
         }
         lock (Hf) 
-            return Hf.ComputeHash (D);
+            return Hf.ComputeHash (data);
     }
 
     /// <summary>
@@ -135,7 +134,7 @@ class Hashing {
                 else if (c >= 'a' && c <= 'v') c = (byte)(c - 'a' + 10);
                 else if (c >= 'A' && c <= 'V') c = (byte)(c - 'A' + 10);
                 else return null; // Bad digit.
-                save = (save << 5) + (int)c;
+                save = (save << 5) + c;
                 extra += 5;
             }
             output[ox++] = (byte)((save >> (extra - 8)) & 255);

@@ -25,7 +25,7 @@ class PrimeFactory
 	static vlong random( vlong n )
 	{
 		// Seven bytes more than the length of n keeps the bias from the modulo small.
-		vlong r = (vlong)Random.Bytes(n.Bits()/8 + 7);
+		vlong r = Random.Bytes(n.Bits()/8 + 7);
 		return r % n;
 	}
 
@@ -180,7 +180,7 @@ class PrimeFactory
 	bool make_prime( vlong r, vlong k, vlong min_p )
 	{
 		// The argument k is overwritten, and what it builds is not passed back to the caller.
-		k = (vlong)1;
+		k = 1;
 		int i;
 		for (i = 0; i < np; i++) {
 			int p = pl[i];

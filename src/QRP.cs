@@ -629,7 +629,6 @@ class QRP_Sock : Sock, IEquatable<QRP_Sock>
 		LastActive = Cache.Clock;
 		const int RxMax = 1400;
 		SRx = new DnsRx(RxMax);
-		GetAnyEndPoint(false);
 		Socket.BeginReceive(SRx.Buffer, 0, SRx.Buffer.Length, System.Net.Sockets.SocketFlags.None, ReceiveCallback, this); // start
 	} // Listen
 

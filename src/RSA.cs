@@ -59,7 +59,7 @@ class RSA {
         vlong e = BA.Extract (PublicKey, elenoffset, elen);
         vlong N = BA.Extract (PublicKey, moffset, nlen);
 
-        var Deciphered = (byte[])vlong.ModExp (Signature, e, N);
+        byte[] Deciphered = vlong.ModExp (Signature, e, N);
 
         // This is really inefficient and silly LOL.
         int len = Deciphered.Length;

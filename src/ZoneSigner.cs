@@ -45,14 +45,13 @@ class ZoneSigner {
 		L.Add(this);
 		}
 
-	string ToHex(vlong X) { return BA.Hex((byte[])X); }
-	vlong FromHex(string prefix, string s) { return (vlong)BA.HexDecode(prefix, s); }
+	string ToHex(vlong X) { return BA.Hex(X); }
+	vlong FromHex(string prefix, string s) { return BA.HexDecode(prefix, s); }
 
 	void SaveKeys(List<Key> Keys, string Filename) {
 		StreamWriter SW = SafeFile.CreateText(Filename);
 		bool Ok = false;
 		try {
-			int Kept = 0;
 			foreach (Key K in Keys) {
 				// Expired ZSKs older than T3 are dropped from the file; KSKs are always kept.
 				if (K.Age <= K.T3 || K.Ksk) {
@@ -61,7 +60,6 @@ class ZoneSigner {
 					SW.WriteLine("p=" + ToHex(K.Pri.p));
 					SW.WriteLine("q=" + ToHex(K.Pri.q));
 					SW.WriteLine("e=" + ToHex(K.Pri.e));
-					Kept++;
 					}
 				}
 			Ok = true;

@@ -435,12 +435,12 @@ namespace EldaVio
         else if (TheAuth.T==QT.NSEC3) //TheAuth.Name is a Hashfield
         {
           NSEC3 N3 = (NSEC3)TheAuth.D;
-          byte[] CalcOwner = Hashing.Hash((NSEC3PARAM)N3,Name);
+          byte[] CalcOwner = Hashing.Hash(N3,Name);
           byte[] NameOwner = Hashing.FromBase32(N3,TheAuth.Name.L);
           byte[] NextOwner = N3.Hash;
           if (BA.Covers(NameOwner,CalcOwner,NextOwner))
           {
-            byte[] CalcParent = Hashing.Hash((NSEC3PARAM)N3,Parent);
+            byte[] CalcParent = Hashing.Hash(N3,Parent);
             if (BA.Equal(CalcParent,NameOwner))
             {
               if (IsDelegation(N3)) continue;

@@ -233,7 +233,7 @@ abstract class FullRequest: RequestBase {
     AuthSect=new RecordList(this, true);
     AdditionalSect=new RecordList(this, true);
 
-    StartTicks = DateTime.Now.Ticks-StartTicks;
+    StartTicks = DateTime.Now.Ticks;
     }
 
   // Redact packet back to something that can be used in a response.
@@ -716,7 +716,7 @@ sealed class vlong {
     }
 
   public static vlong Power(vlong x, int N) {
-    vlong c=(vlong)1;
+    vlong c=1;
     for(;N-->0; ) c*=x;
     return c;
     }
@@ -808,7 +808,7 @@ sealed class vlong {
       }
 
     // The Bezout coefficient can come out negative; adding m brings it into 0..m-1.
-    if(prev_y<(vlong)0) prev_y+=m;
+    if(prev_y<0) prev_y+=m;
 
     return prev_y;
     }
@@ -1011,7 +1011,7 @@ class Montgomery {  // m must be odd.
   public Montgomery(vlong M) {
     m=M; 
     N=M.Bits();
-    R=(vlong)1; R.Shl(N);
+    R=1; R.Shl(N);
     // R-m is R mod m, because m < R <= 2m given N=Bits(m); its inverse converts back out of
     // Montgomery form.
     R1=vlong.ModInv(R-m, m);
