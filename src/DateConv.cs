@@ -7,7 +7,7 @@ internal sealed class DateConv {
 	public static ulong Parse(string s) {
 		ulong r = ulong.Parse(s);
 		if (s.Length == 14) {
-			// concert to unix time format
+			// convert to unix time format
 			int secs = (int)(r % 100);
 			r /= 100;
 			int mins = (int)(r % 100);

@@ -45,4 +45,4 @@ abstract class DnsDataInput
   public abstract byte[] ReadDigest (Algorithm Alg, out DigestType DT);
 
   public abstract int Pos ();
-} // DnsDataInput (C#)
+} // DnsDataInput

@@ -1,5 +1,5 @@
 using System;
-using Cs = System.Collections.Generic;
+using System.Collections.Generic;
 using System.Collections;
 
 class DnsRx : DnsDataInput
@@ -8,8 +8,8 @@ class DnsRx : DnsDataInput
 	int HeaderSize;
 	public FLAGBITS F;
 	public OPT Opt;
-	public Cs.List<DnsRecord> Questions = new Cs.List<DnsRecord>(1);
-	public Cs.List<DnsRecord>[] Section = new Cs.List<DnsRecord>[3];
+	public List<DnsRecord> Questions = new List<DnsRecord>(1);
+	public List<DnsRecord>[] Section = new List<DnsRecord>[3];
 	public byte[] Buffer;
 	public int N; // Size of datagram
 	public int Ix; // Index of next byte to read
@@ -188,7 +188,7 @@ class DnsRx : DnsDataInput
 
 	void ReadSection(int sect, int N)
 	{
-		Cs.List<DnsRecord> RRs = new Cs.List<DnsRecord>();
+		List<DnsRecord> RRs = new List<DnsRecord>();
 		Section[sect] = RRs;
 		for (int i = 0; i < N; i++) {
 			Domain D = ReadName();
@@ -232,9 +232,9 @@ class DnsRx : DnsDataInput
 			for (int i = 0; i <= 2; i++) ReadSection(i, RecordCount[i]);
 		} catch (Exception) {
 			F.Rcode = RC.ServerFail;
-			Questions = new Cs.List<DnsRecord>();
+			Questions = new List<DnsRecord>();
 			for (int i = 0; i <= 2; i++)
-				Section[i] = new Cs.List<DnsRecord>();
+				Section[i] = new List<DnsRecord>();
 		}
 	} // Parse2
 

@@ -1,5 +1,3 @@
-using Cs = System.Collections.Generic;
-
 sealed class DnsRxTemp : DnsRx
 {
 	/// <summary>

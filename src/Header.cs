@@ -27,16 +27,16 @@ abstract class Header
 
 abstract class Header16 : Header
 {
-	protected ushort ab;
+	protected ushort MessageID;
 
 	public override void Read(DnsRx Rx)
 	{
-		ab = Rx.Read16();
+		MessageID = Rx.Read16();
 	}
 
 	public override int Write(DnsTx Tx)
 	{
-		Tx.Put16(ab);
+		Tx.Put16(MessageID);
 		return 0;
 	}
 }

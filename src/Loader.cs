@@ -212,4 +212,4 @@ class Loader
     } // try (output file)
     finally { SafeFile.Close (Writer, FN, OK); }
   } // SaveToFile
-} // Loader (C#)
+} // Loader

@@ -10,7 +10,7 @@ struct Option {
 class OPT {
     public bool DO { get { return (Flags & 0x8000) != 0; } set { Flags = (ushort)(value ? Flags | 0x8000 : Flags & ~0x8000); } }
 
-    // Create fromm received data.
+    // Create from received data.
     public OPT (DnsDataInput Rx) {
         UdpLimit = Rx.Read16();
         ExtRcode = Rx.Read8();

@@ -1,5 +1,5 @@
 using System;
-using Cs = System.Collections.Generic;
+using System.Collections.Generic;
 using System.Net;
 
 class QRP : Single
@@ -43,7 +43,7 @@ class QRP : Single
 		return i;
 	} // GetDomain
 
-	public static void MakeFromDS( Domain Owner, DS ds, Cs.List<DnsRecord> RecordList )
+	public static void MakeFromDS( Domain Owner, DS ds, List<DnsRecord> RecordList )
 	{
 		if (ds.DT != DigestType.QRP)
 			return;
@@ -52,8 +52,8 @@ class QRP : Single
 		byte[] D = ds.Digest;
 		int i = 0;
 		while (i < D.Length) {
-			Domain String;
-			i = GetDomain(D, i, Owner, out String);
+			Domain Target;
+			i = GetDomain(D, i, Owner, out Target);
 			byte[] Key = new byte[0];
 			if (ds.Alg == Algorithm.NACL) {
 				// Each NACL entry has a 32-byte key after its name.
@@ -64,7 +64,7 @@ class QRP : Single
 			X.AbsTTL = ds.AbsTTL;
 			// Both forms go into the cache under the target name.
 			X.Category = ds.Category == DCAT.W ? DCAT.S : DCAT.SD;
-			String.Replace(QT.QRP, X.Category, X);
+			Target.Replace(QT.QRP, X.Category, X);
 			if (RecordList != null)
 				RecordList.Add(new DnsRecord(Owner, X));
 		}

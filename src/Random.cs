@@ -1,6 +1,6 @@
 using System;
 
-// Generate random nubmers with a crypto random number source.
+// Generate random numbers with a crypto random number source.
 // Not necessary to isolate this to an object, but done anyway
 // in case change idea on crypto source.
 sealed class Random {

@@ -10,7 +10,7 @@ class TcpHeader : Header16
 		// Placeholder for the two-byte TCP length prefix; SendNext fills it in once the size is
 		// known.
 		Tx.Put16(0);	// Length of packet (TCP only)
-		Tx.Put16(ab);
+		Tx.Put16(MessageID);
 		return 0;
 	}
 }

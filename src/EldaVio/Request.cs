@@ -682,8 +682,8 @@ sealed class vlong {
     Norm();
     }
 
-  public void Divide(vlong b, vlong dividend) { // Remainder left in this, quotient in dividend.
-    dividend.Clear();
+  public void Divide(vlong b, vlong quotient) { // Remainder left in this.
+    quotient.Clear();
 
     // Start at the highest bit position where b can fit instead of checking every bit.
     int s = Bits()-b.Bits()-1;
@@ -696,7 +696,7 @@ sealed class vlong {
     for(;;) {
       if(CompareAbs(b, this) <= 0) {
         Sub(b);
-        dividend.AddBit(s);
+        quotient.AddBit(s);
         continue;
         }
       if(s==0) return;
@@ -774,7 +774,7 @@ sealed class vlong {
     Acc(a, b, false);
     }
 
-  // Euclid's gcd algorithm: ged(a, 0)=a, gcd(a, b)=gcd(b, a-b).
+  // Euclid's gcd algorithm: gcd(a, 0)=a, gcd(a, b)=gcd(b, a-b).
   // However for efficiency we can use the generalisation gcd(a, b)=gcd(b, a%b).
   public static vlong Gcd(vlong x, vlong y) {
     for(;;) {
